@@ -143,6 +143,7 @@ namespace CombatGroup
         {
             arrangementData = new ArrangementData();
             applyShieldWallOfAgentDirs = new List<Dictionary<Agent, Agent.UsageDirection>>();
+            Mission.PlayerTeam.PlayerOrderController.OnOrderIssued += OnOrderIssued;
         }
 
         /// <summary>
