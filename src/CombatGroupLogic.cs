@@ -38,7 +38,7 @@ namespace CombatGroup
 
         // Arrangement.
         private ArrangementData arrangementData;
-        private List<Dictionary<Agent, Agent.UsageDirection>> applyShieldWallOfAgentDirs;
+        private List<Dictionary<Agent, Agent.UsageDirection>> shieldWallAgentDirs;
 
 
         /// <summary>
@@ -142,7 +142,7 @@ namespace CombatGroup
         private void Init_CheckArrangement()
         {
             arrangementData = new ArrangementData();
-            applyShieldWallOfAgentDirs = new List<Dictionary<Agent, Agent.UsageDirection>>();
+            shieldWallAgentDirs = new List<Dictionary<Agent, Agent.UsageDirection>>();
             Mission.PlayerTeam.PlayerOrderController.OnOrderIssued += OnOrderIssued;
         }
 
@@ -286,7 +286,7 @@ namespace CombatGroup
         /// </summary>
         private void UpdateArrangement()
         {
-            if (applyShieldWallOfAgentDirs.Count > 0) applyShieldWallOfAgentDirs.Clear();
+            if (shieldWallAgentDirs.Count > 0) shieldWallAgentDirs.Clear();
             foreach (Team team in Mission.Teams)
             {
                 foreach (Formation formation in team.FormationsIncludingSpecial)
@@ -318,7 +318,7 @@ namespace CombatGroup
 
         private void UpdateAgentShieldDir()
         {
-            foreach (Dictionary<Agent, Agent.UsageDirection> dic in applyShieldWallOfAgentDirs)
+            foreach (Dictionary<Agent, Agent.UsageDirection> dic in shieldWallAgentDirs)
             {
                 foreach (KeyValuePair<Agent, Agent.UsageDirection> pair in dic) pair.Key.EnforceShieldUsage = pair.Value;
             }
@@ -468,7 +468,7 @@ namespace CombatGroup
                     float xIndex = xStartIndex;
                     float yIndex = yStartIndex;
 
-                    Dictionary<Agent, Agent.UsageDirection> applyOneHandedInShieldWallFormation = new Dictionary<Agent, Agent.UsageDirection>();
+                    Dictionary<Agent, Agent.UsageDirection> agentShieldDirs = new Dictionary<Agent, Agent.UsageDirection>();
 
                     for (int i = 0; i < agents.Count; i++)
                     {
@@ -525,13 +525,13 @@ namespace CombatGroup
 
                         worldPos.SetVec2(pos);
                         agents[i].SetScriptedPosition(ref worldPos, true, Agent.AIScriptedFrameFlags.GoToPosition);
-                        applyOneHandedInShieldWallFormation.Add(agents[i], usageDirection);
+                        agentShieldDirs.Add(agents[i], usageDirection);
                         if (yIndex < 0) j += 2;
                         if (runDir == "r") xIndex++;
                         else if (runDir == "l") xIndex--;
                     }
                     // Applied on every tick by UpdateAgentShieldDir until the next rebuild.
-                    applyShieldWallOfAgentDirs.Add(applyOneHandedInShieldWallFormation);
+                    shieldWallAgentDirs.Add(agentShieldDirs);
                     break;
 
                 case ArrangementOrder.ArrangementOrderEnum.Square:
