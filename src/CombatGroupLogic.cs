@@ -353,13 +353,13 @@ namespace CombatGroup
         private List<Agent> GetAgentsInFormation(Formation formation)
         {
             List<Agent> agents = new List<Agent>();
-            formation.ApplyActionOnEachUnit((agent =>
+            formation.ApplyActionOnEachUnit(agent =>
             {
                 if (!agent.HasMount && !agent.IsMount && !agent.IsPlayerControlled)
                 {
                     agents.Add(agent);
                 }
-            }));
+            });
             return agents;
         }
 
